@@ -149,9 +149,9 @@ namespace RoundsDashLoader.Patches
         /// A false return skips only the ModdingUtils prefix; whether FullReset itself runs depends
         /// on the other prefixes.
         /// </summary>
-        public static bool Guard_ModdingUtils_Prefix(Player __instance)
+        public static bool Guard_ModdingUtils_Prefix(Player __0)
         {
-            if (__instance == null || __instance.gameObject == null)
+            if (__0 == null || __0.gameObject == null)
             {
                 return false;
             }

@@ -25,8 +25,8 @@ namespace RoundsDashLoader.Patches
         /// </summary>
         private static readonly ConcurrentDictionary<string, Type> TypeNameCache = new ConcurrentDictionary<string, Type>(StringComparer.Ordinal);
         private static readonly ConcurrentDictionary<string, MethodInfo> MethodCache = new ConcurrentDictionary<string, MethodInfo>(StringComparer.Ordinal);
-        private static readonly ConcurrentDictionary<string, FieldInfo> FieldCache = new ConcurrentDictionary<string, FieldInfo>(StringComparer.Ordinal);
-        private static readonly ConcurrentDictionary<string, PropertyInfo> PropertyCache = new ConcurrentDictionary<string, PropertyInfo>(StringComparer.Ordinal);
+        private static readonly ConcurrentDictionary<(Type, string), FieldInfo> FieldCache = new ConcurrentDictionary<(Type, string), FieldInfo>();
+        private static readonly ConcurrentDictionary<(Type, string), PropertyInfo> PropertyCache = new ConcurrentDictionary<(Type, string), PropertyInfo>();
 
         /// <summary>
         /// The Hook objects are kept in static fields so the detours stay referenced for the
@@ -188,9 +188,7 @@ namespace RoundsDashLoader.Patches
         public static bool Prefix_Method(Type type, string name, Type[] parameters, Type[] generics, ref MethodInfo __result)
         {
             if (type == null || string.IsNullOrEmpty(name)) return true;
-            // The key leaves out generics, so calls that differ only in their generic arguments
-            // share one cache entry.
-            string key = BuildMemberKey(type, name, parameters);
+            string key = BuildMemberKey(type, name, parameters, generics);
             if (MethodCache.TryGetValue(key, out MethodInfo mi))
             {
                 Interlocked.Increment(ref CacheHits);
@@ -206,7 +204,7 @@ namespace RoundsDashLoader.Patches
         {
             if (type != null && !string.IsNullOrEmpty(name) && __result != null)
             {
-                string key = BuildMemberKey(type, name, parameters);
+                string key = BuildMemberKey(type, name, parameters, generics);
                 MethodCache[key] = __result;
             }
         }
@@ -216,9 +214,9 @@ namespace RoundsDashLoader.Patches
         public static bool Prefix_Field(Type type, string name, ref FieldInfo __result)
         {
             if (type == null || string.IsNullOrEmpty(name)) return true;
-            // Keyed by FullName, so two types with the same full name in different assemblies
-            // share one entry.
-            string key = type.FullName + "::" + name;
+            // Keyed by the type itself, so two types with the same full name in different
+            // assemblies each have their own entry.
+            var key = (type, name);
             if (FieldCache.TryGetValue(key, out FieldInfo fi))
             {
                 Interlocked.Increment(ref CacheHits);
@@ -234,7 +232,7 @@ namespace RoundsDashLoader.Patches
         {
             if (type != null && !string.IsNullOrEmpty(name) && __result != null)
             {
-                string key = type.FullName + "::" + name;
+                var key = (type, name);
                 FieldCache[key] = __result;
             }
         }
@@ -244,7 +242,7 @@ namespace RoundsDashLoader.Patches
         public static bool Prefix_Property(Type type, string name, ref PropertyInfo __result)
         {
             if (type == null || string.IsNullOrEmpty(name)) return true;
-            string key = type.FullName + "::" + name;
+            var key = (type, name);
             if (PropertyCache.TryGetValue(key, out PropertyInfo pi))
             {
                 Interlocked.Increment(ref CacheHits);
@@ -260,19 +258,21 @@ namespace RoundsDashLoader.Patches
         {
             if (type != null && !string.IsNullOrEmpty(name) && __result != null)
             {
-                string key = type.FullName + "::" + name;
+                var key = (type, name);
                 PropertyCache[key] = __result;
             }
         }
 
-        private static string BuildMemberKey(Type type, string name, Type[] parameters)
+        private static string BuildMemberKey(Type type, string name, Type[] parameters, Type[] generics)
         {
-            if (parameters == null || parameters.Length == 0)
-                return type.FullName + "::" + name;
+            // Parameter and generic argument types are named in full, so requests that differ in
+            // either have keys of their own.
+            return type.FullName + "::" + name + "(" + TypeNames(parameters) + ")<" + TypeNames(generics) + ">";
+        }
 
-            // Only short type names are used, so parameter types that share a name in different
-            // namespaces give the same key.
-            return type.FullName + "::" + name + "(" + string.Join(",", parameters.Select(p => p != null ? p.Name : "null")) + ")";
+        private static string TypeNames(Type[] types)
+        {
+            return types == null ? "*" : string.Join(",", types.Select(t => t != null ? t.FullName ?? t.Name : "null"));
         }
 
         /// <summary>
@@ -282,11 +282,8 @@ namespace RoundsDashLoader.Patches
         [HarmonyFinalizer]
         public static Exception Finalizer_ContactTrigger(Exception __exception)
         {
-            // Every caught exception is counted in CacheHits, which inflates the reflection hit
-            // figure in the boot log.
             if (__exception != null)
             {
-                Interlocked.Increment(ref CacheHits);
                 return null; // Swallow the exception!
             }
             return null;
