@@ -270,6 +270,10 @@ namespace RoundsDashLoader.Patches
             return type.FullName + "::" + name + "(" + TypeNames(parameters) + ")<" + TypeNames(generics) + ">";
         }
 
+        /// <summary>
+        /// A null list ("*", any overload) is kept apart from an empty one (no parameters), as
+        /// AccessTools answers the two differently.
+        /// </summary>
         private static string TypeNames(Type[] types)
         {
             return types == null ? "*" : string.Join(",", types.Select(t => t != null ? t.FullName ?? t.Name : "null"));
