@@ -142,12 +142,12 @@ namespace UnityEngine
 
         public override bool Equals(object other)
         {
-            return this == other as Object;
+            return base.Equals(other);
         }
 
         public override int GetHashCode()
         {
-            return RuntimeHelpers.GetHashCode(this);
+            return base.GetHashCode();
         }
     }
 

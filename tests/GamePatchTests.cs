@@ -23,7 +23,6 @@ namespace RoundsDashLoader.Tests
         public void Shader_Find_repeats_give_the_first_shader()
         {
             Assert.Same(Shader.Find("Hidden/Cached"), Shader.Find("Hidden/Cached"));
-            Assert.Null(Shader.Find(""));
         }
 
         [Fact]

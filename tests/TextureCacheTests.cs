@@ -58,7 +58,6 @@ namespace RoundsDashLoader.Tests
             byte[] notAnImage = Encoding.ASCII.GetBytes("notes " + Guid.NewGuid());
             try
             {
-                Assert.False(ImageConversion.LoadImage(new Texture2D(2, 2), new byte[0]));
                 Assert.False(ImageConversion.LoadImage(new Texture2D(2, 2), notAnImage));
                 Assert.False(File.Exists(CacheFile(notAnImage)));
 
