@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using BepInEx;
 using RoundsDashLoader.Patches;
 using UnityEngine;
@@ -47,7 +48,8 @@ namespace RoundsDashLoader.Tests
             Assert.Equal("", Host.Capture(() => host.Manager.SendMessage("OnGUI")));
 
             string summary = Host.Capture(() => new GameObject("MainMenu").AddComponent<MainMenuHandler>());
-            Assert.Matches(@"LIGHTNING BOOT COMPLETE in \d+\.\d\ds!", summary);
+            Match boot = Regex.Match(summary, @"LIGHTNING BOOT COMPLETE in (\d+\.\d\ds)!");
+            Assert.True(boot.Success);
             Assert.Contains("Reflection Type Hits: ", summary);
             Assert.Contains("Texture Cache Hits: ", summary);
             Assert.Equal((GarbageCollector.Mode.Enabled, 16), (GarbageCollector.GCMode, QualitySettings.asyncUploadTimeSlice));
@@ -58,8 +60,7 @@ namespace RoundsDashLoader.Tests
             GarbageCollector.GCMode = GarbageCollector.Mode.Enabled;
 
             string drawn = Host.Capture(() => host.Manager.SendMessage("OnGUI"));
-            Assert.Matches(@"^\[GUI.Label \(15, 12, 300x24\)\] ⚡ DashLoader: \d+\.\d\ds boot\s*$", drawn);
-            Assert.Equal(summary.Split("COMPLETE in ")[1].Split('!')[0], drawn.Split(": ")[1].Split(' ')[0]);
+            Assert.Equal($"[GUI.Label (15, 12, 300x24)] ⚡ DashLoader: {boot.Groups[1].Value} boot", drawn.Trim());
         }
     }
 }
