@@ -59,6 +59,11 @@ namespace RoundsDashLoader.Tests
             Assert.Equal(GarbageCollector.Mode.Disabled, GarbageCollector.GCMode);
             GarbageCollector.GCMode = GarbageCollector.Mode.Enabled;
 
+            // Left mid-round: no round hook fires, and the menu's wake ends combat.
+            new GameObject("GameMode").AddComponent<GM_ArmsRace>().StartGame();
+            new GameObject("MainMenu").AddComponent<MainMenuHandler>();
+            Assert.Equal(GarbageCollector.Mode.Enabled, GarbageCollector.GCMode);
+
             string drawn = Host.Capture(() => host.Manager.SendMessage("OnGUI"));
             Assert.Equal($"[GUI.Label (15, 12, 300x24)] ⚡ DashLoader: {boot.Groups[1].Value} boot", drawn.Trim());
         }

@@ -90,6 +90,17 @@ namespace RoundsDashLoader.Patches
             SetCombatMode(false);
         }
 
+        /// <summary>
+        /// Leaving or losing the connection mid-round fires none of the hooks above; the menu
+        /// scene loads again then, and its wake ends combat.
+        /// </summary>
+        [HarmonyPatch(typeof(MainMenuHandler), "Awake")]
+        [HarmonyPostfix]
+        public static void Postfix_MainMenuAwake()
+        {
+            SetCombatMode(false);
+        }
+
         // Physics collision guard (null check/exception prevention).
         [HarmonyPatch(typeof(NetworkPhysicsObject), "OnCollisionEnter2D")]
         [HarmonyPrefix]

@@ -35,16 +35,19 @@ namespace RoundsDashLoader.Patches
         // === LoadImage(tex, data, markNonReadable) ===
         [HarmonyPatch(typeof(ImageConversion), nameof(ImageConversion.LoadImage), new Type[] { typeof(Texture2D), typeof(byte[]), typeof(bool) })]
         [HarmonyPrefix]
-        public static bool Prefix_LoadImage3(Texture2D tex, byte[] data, bool markNonReadable, ref bool __result)
+        public static bool Prefix_LoadImage3(Texture2D tex, byte[] data, ref bool markNonReadable, ref bool __result, out bool __state)
         {
-            return PrefixInternal(tex, data, markNonReadable, ref __result);
+            // The engine decodes readable, so the postfix can read the pixels and mark it after.
+            __state = markNonReadable;
+            markNonReadable = false;
+            return PrefixInternal(tex, data, __state, ref __result);
         }
 
         [HarmonyPatch(typeof(ImageConversion), nameof(ImageConversion.LoadImage), new Type[] { typeof(Texture2D), typeof(byte[]), typeof(bool) })]
         [HarmonyPostfix]
-        public static void Postfix_LoadImage3(Texture2D tex, byte[] data, bool markNonReadable, bool __result)
+        public static void Postfix_LoadImage3(Texture2D tex, byte[] data, bool __state, bool __result)
         {
-            PostfixInternal(tex, data, markNonReadable, __result);
+            PostfixInternal(tex, data, __state, __result);
         }
 
         // === Общая логика Prefix ===
@@ -105,6 +108,7 @@ namespace RoundsDashLoader.Patches
                         DiskCacheUtil.Save(hash, raw, tex.width, tex.height, tex.format);
                         Interlocked.Increment(ref DecodedTextures);
                     }
+                    if (markNonReadable) tex.Apply(false, true);
                 }
                 catch
                 {
