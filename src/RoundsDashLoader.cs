@@ -2,12 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using BepInEx;
-using BepInEx.Configuration;
 using HarmonyLib;
 using Mono.Cecil;
 using UnityEngine;
 using UnityEngine.Scripting;
-using UnityEngine.SceneManagement;
 
 namespace RoundsDashLoader
 {
@@ -76,7 +74,7 @@ namespace RoundsDashLoader
             try
             {
                 // Disable GC during load
-                UnityEngine.Scripting.GarbageCollector.GCMode = UnityEngine.Scripting.GarbageCollector.Mode.Disabled;
+                GarbageCollector.GCMode = GarbageCollector.Mode.Disabled;
             }
             catch (Exception ex)
             {

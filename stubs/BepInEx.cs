@@ -91,10 +91,3 @@ namespace BepInEx.Logging
         }
     }
 }
-
-namespace BepInEx.Configuration
-{
-    public class ConfigFile
-    {
-    }
-}

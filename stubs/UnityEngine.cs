@@ -339,10 +339,3 @@ namespace UnityEngine.Rendering
         }
     }
 }
-
-namespace UnityEngine.SceneManagement
-{
-    public class SceneManager
-    {
-    }
-}

@@ -1,9 +1,6 @@
-using System;
 using System.Reflection;
 using HarmonyLib;
 using UnityEngine;
-using UnityEngine.SceneManagement;
-using BepInEx.Configuration;
 
 namespace RoundsDashLoader.Patches
 {

@@ -1,8 +1,5 @@
-using System;
 using HarmonyLib;
 using UnityEngine;
-using UnityEngine.SceneManagement;
-using BepInEx.Configuration;
 using UnityEngine.Scripting;
 
 namespace RoundsDashLoader.Patches
