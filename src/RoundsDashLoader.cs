@@ -84,11 +84,11 @@ namespace RoundsDashLoader
             try
             {
                 // High-speed IO queue sizes
-                UnityEngine.QualitySettings.asyncUploadBufferSize = 128;
+                QualitySettings.asyncUploadBufferSize = 128;
                 // These values hold only until the main menu wakes, where the time slice is set to
                 // 16.
-                UnityEngine.QualitySettings.asyncUploadTimeSlice = 32;
-                UnityEngine.QualitySettings.asyncUploadPersistentBuffer = true;
+                QualitySettings.asyncUploadTimeSlice = 32;
+                QualitySettings.asyncUploadPersistentBuffer = true;
                 Application.backgroundLoadingPriority = ThreadPriority.High;
             }
             catch {}
@@ -140,7 +140,7 @@ namespace RoundsDashLoader
             {
                 bootStopwatch.Stop();
                 // For example, 7345 ms elapsed gives 7.345, which the log prints as 7.35s.
-                totalBootTimeSeconds = (float)bootStopwatch.ElapsedMilliseconds / 1000f;
+                totalBootTimeSeconds = bootStopwatch.ElapsedMilliseconds / 1000f;
             }
 
             Logger.LogInfo($"============================================================");

@@ -1,5 +1,6 @@
 using System;
 using System.Reflection;
+using System.Reflection.Emit;
 using System.Collections.Generic;
 using System.Linq;
 using HarmonyLib;
@@ -42,16 +43,16 @@ namespace RoundsDashLoader.Patches
             // after the loop.
             for (int i = 0; i < originalCode.Count - 1; i++)
             {
-                if (originalCode[i].opcode == System.Reflection.Emit.OpCodes.Ldc_R4 &&
-                    System.Convert.ToSingle(originalCode[i].operand) == 18f)
+                if (originalCode[i].opcode == OpCodes.Ldc_R4 &&
+                    Convert.ToSingle(originalCode[i].operand) == 18f)
                 {
-                    if (originalCode[i + 1].opcode == System.Reflection.Emit.OpCodes.Stloc_S || 
-                        originalCode[i + 1].opcode == System.Reflection.Emit.OpCodes.Stloc)
+                    if (originalCode[i + 1].opcode == OpCodes.Stloc_S || 
+                        originalCode[i + 1].opcode == OpCodes.Stloc)
                     {
                         int localIndex = -1;
                         // Depending on how the operand is given, the local index is read from a
                         // LocalBuilder, an int or a byte.
-                        if (originalCode[i + 1].operand is System.Reflection.Emit.LocalBuilder builder)
+                        if (originalCode[i + 1].operand is LocalBuilder builder)
                         {
                             localIndex = builder.LocalIndex;
                         }
@@ -64,14 +65,14 @@ namespace RoundsDashLoader.Patches
                         if (localIndex == 8)
                         {
                             // Emit dynamic gap load: (float)Screen.width - num7 - 18
-                            yield return new CodeInstruction(System.Reflection.Emit.OpCodes.Call, getWidth);
+                            yield return new CodeInstruction(OpCodes.Call, getWidth);
                             // Screen.width is an int and must become a float before it is
                             // subtracted from the float local.
-                            yield return new CodeInstruction(System.Reflection.Emit.OpCodes.Conv_R4);
-                            yield return new CodeInstruction(System.Reflection.Emit.OpCodes.Ldloc_S, 5); // num7
-                            yield return new CodeInstruction(System.Reflection.Emit.OpCodes.Sub);
-                            yield return new CodeInstruction(System.Reflection.Emit.OpCodes.Ldc_R4, 18f);
-                            yield return new CodeInstruction(System.Reflection.Emit.OpCodes.Sub);
+                            yield return new CodeInstruction(OpCodes.Conv_R4);
+                            yield return new CodeInstruction(OpCodes.Ldloc_S, 5); // num7
+                            yield return new CodeInstruction(OpCodes.Sub);
+                            yield return new CodeInstruction(OpCodes.Ldc_R4, 18f);
+                            yield return new CodeInstruction(OpCodes.Sub);
 
                             // Store gap
                             yield return new CodeInstruction(originalCode[i + 1].opcode, originalCode[i + 1].operand);
