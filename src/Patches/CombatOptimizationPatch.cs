@@ -119,7 +119,7 @@ namespace RoundsDashLoader.Patches
         // Player reset guard (null check/exception prevention).
         [HarmonyPatch(typeof(Player), "FullReset")]
         [HarmonyPrefix]
-        [HarmonyPriority(800)]
+        [HarmonyPriority(Priority.First)]
         public static bool Prefix_PlayerFullReset(Player __instance)
         {
             if (__instance == null || __instance.gameObject == null || __instance.data == null)
@@ -143,11 +143,11 @@ namespace RoundsDashLoader.Patches
                     MethodInfo m = AccessTools.Method(modUtilsFullRes, "Prefix");
                     if (m != null)
                     {
-                        // Priority 800 lets this guard run before the ModdingUtils prefix and skip
+                        // Priority.First lets this guard run before the ModdingUtils prefix and skip
                         // it for a destroyed player.
                         HarmonyMethod guard = new HarmonyMethod(typeof(CombatOptimizationPatch), nameof(Guard_ModdingUtils_Prefix))
                         {
-                            priority = 800
+                            priority = Priority.First
                         };
                         harmony.Patch(m, prefix: guard);
                     }
