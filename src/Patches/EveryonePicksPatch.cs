@@ -64,12 +64,12 @@ namespace RoundsDashLoader.Patches
                         // the wrong local.
                         if (localIndex == 8)
                         {
-                            // Emit dynamic gap load: (float)Screen.width - num7 - 18
+                            // Emit dynamic gap load: (float)Screen.width - local 5 - 18
                             yield return new CodeInstruction(OpCodes.Call, getWidth);
                             // Screen.width is an int and must become a float before it is
                             // subtracted from the float local.
                             yield return new CodeInstruction(OpCodes.Conv_R4);
-                            yield return new CodeInstruction(OpCodes.Ldloc_S, 5); // num7
+                            yield return new CodeInstruction(OpCodes.Ldloc_S, 5);
                             yield return new CodeInstruction(OpCodes.Sub);
                             yield return new CodeInstruction(OpCodes.Ldc_R4, 18f);
                             yield return new CodeInstruction(OpCodes.Sub);
