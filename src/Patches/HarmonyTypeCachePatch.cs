@@ -286,11 +286,7 @@ namespace RoundsDashLoader.Patches
         [HarmonyFinalizer]
         public static Exception Finalizer_ContactTrigger(Exception __exception)
         {
-            if (__exception != null)
-            {
-                return null; // Swallow the exception!
-            }
-            return null;
+            return null; // Swallow the exception!
         }
     }
 }
