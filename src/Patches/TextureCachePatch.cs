@@ -58,7 +58,7 @@ namespace RoundsDashLoader.Patches
 
             long hash = FastHashUtil.ComputeHash(data);
 
-            // ✅ 1. Попробуем из памяти
+            // 1. Попробуем из памяти
             if (MemRawCache.TryGetValue(hash, out var raw) &&
                 MemFormatCache.TryGetValue(hash, out var fmt))
             {
@@ -70,7 +70,7 @@ namespace RoundsDashLoader.Patches
                 }
             }
 
-            // ✅ 2. Попробуем из диска
+            // 2. Попробуем из диска
             if (DiskCacheUtil.TryLoad(hash, out raw, out int w, out int h, out TextureFormat tfmt))
             {
                 MemRawCache[hash] = raw;
